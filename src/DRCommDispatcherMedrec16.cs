@@ -4,7 +4,6 @@ namespace DRAVEVIO.PCM.DRCON {
     using DRAVEVIO.PCM.PCMInterfaces.Communication;
     using DRAVEVIO.PCM.PCMInterfaces.Tools.DRInterfaces;
     using DRAVEVIO.PCM.Utility.Exceptions;
-    using Logging;
     using System;
     using System.Collections;
     using System.Data;

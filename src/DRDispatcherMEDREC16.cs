@@ -222,7 +222,7 @@ namespace DRAVEVIO.PCM.DRCON
 						}
 						break;
 					default:
-						throw new PCMToolException(jobStatus.ToString());
+						throw new PCMToolException(state1.ToString());
 				}
             }
             else
