@@ -264,6 +264,7 @@ namespace DRAVEVIO.PCM.DRCON
             // create data base table
             RecordingInformationCollection aric = new RecordingInformationCollection();
 
+            parameterTable.Remove("225V1");
             readEvent.Reset();
             cw.StartParameterReadJob(pd, ParameterJobControl.ABORT_ON_FIRST_ERROR);
 			
@@ -1262,7 +1263,8 @@ namespace DRAVEVIO.PCM.DRCON
 			if(status == ParameterJobStatus.JOB_OK)
 			{
 				// Values are upserted, so parameterTable keeps the latest value for every name
-				// across jobs. A stale entry remains if a later read omits that name.
+				// across jobs. GetAvailableRecordingsData drops 225V1 before its read, so a 225V1
+				// entry there was read for the recording being listed.
 				for (int i = 0 ; i < data.Length ; ++i)
 				if (!parameterTable.ContainsKey(data[i].Name))
 					parameterTable.Add(data[i].Name, data[i].Value);

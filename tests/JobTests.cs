@@ -65,6 +65,20 @@ namespace Tests
 		}
 
 		[Fact]
+		public void List_AfterAPeriodicRecordingWasDeleted_NamesTheNextOnesChannel()
+		{
+			Host host = new Host();
+			host.Recorder.Settings["rec.trigger"] = "NONE";
+			host.Recorder.Settings["225V1"] = "1";
+			host.Recorder.Write("225M1", "1");
+			host.Recorder.Settings["rec.trigger"] = "A1";
+			host.Recorder.Write("225M1", "1");
+			Assert.Equal("Periodic", host.Dispatcher.GetAvailableRecordingsData(host.Ied).Rows[0]["TrigChannel"]);
+			host.Dispatcher.DeleteRecordings(host.Ied, new ArrayList { 1 });
+			Assert.Equal("IL1", host.Dispatcher.GetAvailableRecordingsData(host.Ied).Rows[0]["TrigChannel"]);
+		}
+
+		[Fact]
 		public void List_OfAnEmptyRecorder_ThrowsWithTheFileStatus()
 		{
 			Host host = new Host();
