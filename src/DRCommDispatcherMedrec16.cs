@@ -40,7 +40,8 @@ namespace DRAVEVIO.PCM.DRCON {
         private DRState state = null;
         /// <summary>
         /// True means no job session is open. Each job method sets it to false just before starting
-        /// its work. The completion handlers set it back to true after EndSession.
+        /// its work. The completion handlers, or the count and list once done, set it back to true
+        /// after EndSession.
         /// setupCommunication closes the session if the flag is still false.
         /// </summary>
         private bool endSessionCalled = true;
@@ -81,6 +82,7 @@ namespace DRAVEVIO.PCM.DRCON {
                     }
                     PCMToolException ex;
                     ex = new PCMToolException(status.ToString());
+                    throw ex;
                 }
 
                 // A manual trigger finishes only here. ExecuteManualTrig registers just this
@@ -163,7 +165,9 @@ namespace DRAVEVIO.PCM.DRCON {
                             recordIDs.Add(activeDRDispatcher.ActiveRecordID.ToString());
 
                             // The callback carries no path, so the path stored by
-                            // UploadIEDRecordings is reused for every pass.
+                            // UploadIEDRecordings is reused for every pass. A file name is kept
+                            // for the first recording only, so later ones do not overwrite it.
+                            activeDRDispatcher.RecordingName = "";
                             activeDRDispatcher.UploadIEDRecordings(state, SavePath);
                         }
                         else {
@@ -239,7 +243,12 @@ namespace DRAVEVIO.PCM.DRCON {
                         // could wipe a completion that had already arrived.
                         readyEvent.Reset(); // signal that no event is yet ready
 
-                        state.CommunicationWrapper.StartParameterReadJob(pd, ParameterJobControl.ControlFile);
+                        // A read job that throws, e.g. on a lost connection, is a failed attempt.
+                        try {
+                            state.CommunicationWrapper.StartParameterReadJob(pd, ParameterJobControl.ControlFile);
+                        } catch {
+                            continue;
+                        }
 
                         bool status = false;
                         if(isDialup)
@@ -323,9 +332,11 @@ namespace DRAVEVIO.PCM.DRCON {
                     // No job handler is involved.
                     state.CommunicationWrapper.BeginSession(nsoSelectedObject, "127.0.0.1", "DRCommDispatcher", userName);
 
+                    this.endSessionCalled = false;
                     recCount = activeDRDispatcher.GetNumberOfRecordings(state, ref boolPossiblyMore);
 
                     state.CommunicationWrapper.EndSession();
+                    endSessionCalled = true;
                 }
                 catch(Exception e) {
                     throw new PCMToolException(e);
@@ -347,9 +358,11 @@ namespace DRAVEVIO.PCM.DRCON {
 
                     state.CommunicationWrapper.BeginSession(nsoSelectedObject, "127.0.0.1", "DRCommDispatcher", userName);
 
+                    this.endSessionCalled = false;
                     fullData = activeDRDispatcher.GetAvailableRecordingsData(state);
 
                     state.CommunicationWrapper.EndSession();
+                    endSessionCalled = true;
                 }
                 catch(Exception e) {
                     throw new PCMToolException(e);
@@ -462,7 +475,8 @@ namespace DRAVEVIO.PCM.DRCON {
                     activeDRDispatcher.RecordingPath = "";
                     activeDRDispatcher.RecordingName = "";
                     if(strSavePath != null && !strSavePath.Equals("")) {
-                        FileAttributes fileAttr = File.GetAttributes(strSavePath);
+                        // A path that is not a folder names the file, new or not, in a folder that must exist.
+                        FileAttributes fileAttr = Directory.Exists(strSavePath) ? FileAttributes.Directory : File.GetAttributes(Path.GetDirectoryName(Path.GetFullPath(strSavePath))) & ~FileAttributes.Directory;
 
                         if((fileAttr & FileAttributes.Directory) == FileAttributes.Directory) {
                             activeDRDispatcher.RecordingPath = strSavePath;
@@ -510,7 +524,8 @@ namespace DRAVEVIO.PCM.DRCON {
                     activeDRDispatcher.RecordingPath = "";
                     activeDRDispatcher.RecordingName = "";
                     if(strSavePath != null && !strSavePath.Equals("")) {
-                        FileAttributes fileAttr = File.GetAttributes(strSavePath);
+                        // A path that is not a folder names the file, new or not, in a folder that must exist.
+                        FileAttributes fileAttr = Directory.Exists(strSavePath) ? FileAttributes.Directory : File.GetAttributes(Path.GetDirectoryName(Path.GetFullPath(strSavePath))) & ~FileAttributes.Directory;
 
                         if((fileAttr & FileAttributes.Directory) == FileAttributes.Directory) {
                             activeDRDispatcher.RecordingPath = strSavePath;

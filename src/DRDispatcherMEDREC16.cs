@@ -630,9 +630,9 @@ namespace DRAVEVIO.PCM.DRCON
 				throw new PCMToolException("RecordID list invalid!");
 			// command the recorder to delete the recording
 
-			PCMParameterDescription[] pd = new PCMParameterDescription[1];
+			PCMParameterDescription[] pd = new PCMParameterDescription[2];
 			pd[0] = new PCMParameterDescription("225V33","1");
-			pd[0] = new PCMParameterDescription("225V33","0");
+			pd[1] = new PCMParameterDescription("225V33","0");
 			// No handlers are attached, so this write completes without signalling any event or
 			// status.
 			cw.PCMParameterJobStatusEventHandler = null;
@@ -1054,8 +1054,8 @@ namespace DRAVEVIO.PCM.DRCON
 			p++;
 			pd[p] = new PCMParameterDescription("225M16");
 
-			cw.PCMParameterJobReadyEventHandler = new PCMParameterJobReadyEvent(readReady);
-			cw.PCMParameterJobStatusEventHandler = new PCMParameterJobStatusEvent(readStatusReady);
+			cw.PCMParameterJobReadyEventHandler = new PCMParameterJobReadyEvent(defineParameters);
+			cw.PCMParameterJobStatusEventHandler = new PCMParameterJobStatusEvent(parameterStatus);
 			bool IsDialup = false;
 			try
 			{
@@ -1071,12 +1071,10 @@ namespace DRAVEVIO.PCM.DRCON
 			}
 			for ( i = 0 ; i < 3 ; ++i)
 			{
-				singleShotEvent.Reset();
+				readEvent.Reset();
 				cw.StartParameterReadJob(pd, ParameterJobControl.ABORT_ON_FIRST_ERROR);
 				bool timeout = false;
-				// singleShotEvent is reset, but this waits on readEvent, which only
-				// defineParameters sets. The handlers attached here are readReady and
-				// readStatusReady.
+				// defineParameters stores the values in parameterTable and sets readEvent.
 				if ( IsDialup ) 
 					timeout = readEvent.WaitOne(90000, false);
 				else

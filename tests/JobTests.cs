@@ -97,12 +97,14 @@ namespace Tests
 		}
 
 		[Fact]
-		public void ManualTrig_OnAFullRecorder_RecordsNone()
+		public void ManualTrig_OnAFullRecorder_RecordsNoneAndFailsWithoutItsEvent()
 		{
 			Host host = new Host(2);
 			host.Recorder.Settings["225M3"] = "2";
-			host.Dispatcher.ExecuteManualTrig(host.Ied);
+			PCMToolException e = Assert.Throws<PCMToolException>(() => host.Dispatcher.ExecuteManualTrig(host.Ied));
+			Assert.Contains("ACCESS_DENIED", e.Message);
 			Assert.Equal(2, host.Recorder.Count);
+			Assert.Empty(host.Events);
 		}
 
 		[Fact]

@@ -23,6 +23,32 @@ namespace Tests
 		}
 	}
 
+	public class UploadToANewFileTests
+	{
+		[Fact]
+		public void UploadAll_SavesTheFirstUnderTheNewNameAndKeepsTheOthers()
+		{
+			Host host = new Host(2);
+			string folder = Host.NewFolder();
+			host.Dispatcher.UploadIEDRecordings(host.Ied, Path.Combine(folder, "feeder.cfg"));
+
+			Assert.True(File.Exists(Path.Combine(folder, "feeder.dat")));
+			Assert.Equal(2, Directory.GetFiles(folder, "*.cfg").Length);
+			Assert.Equal(0, host.Recorder.Count);
+		}
+
+		[Fact]
+		public void UploadSelected_SavesUnderTheNewName()
+		{
+			Host host = new Host(1);
+			string folder = Host.NewFolder();
+			host.Dispatcher.UploadIEDRecordings(host.Ied, new ArrayList { 1 }, Path.Combine(folder, "feeder.cfg"));
+
+			Assert.Equal(new[] { Path.Combine(folder, "feeder.cfg") }, Directory.GetFiles(folder, "*.cfg"));
+			Assert.Equal(new[] { "upload 1" }, host.Events);
+		}
+	}
+
 	/// <summary>One recording uploaded by the selected-recording job, read by the tests below.</summary>
 	public class SelectedUpload
 	{
